@@ -25,6 +25,7 @@ namespace EVRAFEN.Tests
         private string folder;
         private Process socat;
         private Process device;
+        private Thread reader;
 
         public DeviceLink(bool withDevice)
         {
@@ -39,27 +40,24 @@ namespace EVRAFEN.Tests
             }
             if (withDevice)
             {
-                ManualResetEvent ready = new ManualResetEvent(false);
                 device = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Device.exe") + " " + deviceEnd + " 2.05 529");
-                device.OutputDataReceived += (sender, e) =>
+                if (device.StandardOutput.ReadLine() != "ready")
                 {
-                    lock (Lines)
+                    throw new InvalidOperationException("the device stand-in did not start");
+                }
+                // its own thread: the thread pool is left to SerialProduct.DispatchPacket
+                reader = new Thread(() =>
+                {
+                    string line;
+                    while ((line = device.StandardOutput.ReadLine()) != null)
                     {
-                        if (e.Data == "ready")
+                        lock (Lines)
                         {
-                            ready.Set();
-                        }
-                        else if (e.Data != null)
-                        {
-                            Lines.Add(e.Data);
+                            Lines.Add(line);
                         }
                     }
-                };
-                device.BeginOutputReadLine();
-                if (!ready.WaitOne(30000))
-                {
-                    throw new TimeoutException("the device stand-in did not start");
-                }
+                });
+                reader.Start();
             }
         }
 
@@ -80,6 +78,10 @@ namespace EVRAFEN.Tests
                     process.Kill();
                     process.WaitForExit();
                 }
+            }
+            if (reader != null)
+            {
+                reader.Join();
             }
             Directory.Delete(folder, true);
         }
