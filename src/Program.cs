@@ -1,9 +1,11 @@
 using System;
+using System.IO;
 
 namespace EVRAFEN
 {
     /// <summary>
-    /// Start of the program: reads the version and product id of the product on a serial port
+    /// Start of the program: reads the version and product id of the product on a serial port,
+    /// and programs an Intel HEX file into it
     /// </summary>
     static class Program
     {
@@ -17,6 +19,11 @@ namespace EVRAFEN
             if (args.Length < 2)
             {
                 Console.WriteLine("EVRAFEN <port> <baudrate> [file.hex]");
+                return 1;
+            }
+            if (args.Length > 2 && !File.Exists(args[2]))
+            {
+                Console.WriteLine("File not found: " + args[2]);
                 return 1;
             }
 
@@ -34,13 +41,74 @@ namespace EVRAFEN
                 if (product.Get_Product_Id(out productId))
                 {
                     Console.WriteLine("Product ID: " + productId);
-                    product.Close();
-                    return 0;
+                    if (args.Length < 3 || Write_Hex_File(product, args[2]))
+                    {
+                        product.Close();
+                        return 0;
+                    }
                 }
             }
             Console.WriteLine("No response from the product");
             product.Close();
             return 1;
+        }
+
+        /// <summary>
+        /// Program an Intel HEX file into the product's flash and set its program start
+        /// </summary>
+        /// <param name="product">The open product</param>
+        /// <param name="fileName">The Intel HEX file</param>
+        /// <returns>false when the product did not answer</returns>
+        static bool Write_Hex_File(Product product, string fileName)
+        {
+            IntelHexLine line = new IntelHexLine();
+            UInt32 upperAddress = 0;
+            foreach (string text in File.ReadLines(fileName))
+            {
+                if (!line.ParseFromString(text))
+                {
+                    continue;
+                }
+                if (line.recordType == 0x01)
+                {
+                    break;
+                }
+
+                // the record's data bytes read high byte first
+                UInt32 value = 0;
+                for (int i = 0; i < line.byteCount; i++)
+                {
+                    value = (value << 8) | line.data[i];
+                }
+
+                if (line.recordType == 0x04)
+                {
+                    upperAddress = value << 16;
+                }
+                else if (line.recordType == 0x05)
+                {
+                    if (!product.Set_Program_Start(value))
+                    {
+                        return false;
+                    }
+                }
+                else if (line.recordType == 0x00)
+                {
+                    // four bytes a word, the first the lowest; a short last word is filled up with 0xFF
+                    UInt32[] words = new UInt32[(line.byteCount + 3) / 4];
+                    for (int i = 0; i < words.Length * 4; i++)
+                    {
+                        UInt32 b = (i < line.byteCount) ? line.data[i] : (UInt32)0xFF;
+                        words[i / 4] |= b << (8 * (i % 4));
+                    }
+                    if (!product.Write_Flash_Code(upperAddress | line.address, words))
+                    {
+                        return false;
+                    }
+                }
+            }
+            Console.WriteLine("Programmed " + fileName);
+            return true;
         }
     }
 }
