@@ -82,16 +82,24 @@ namespace EVRAFEN
         }
 
         /// <summary>
+        /// XOR of all the bytes
+        /// </summary>
+        private static Byte Xor(IEnumerable<Byte> bytes)
+        {
+            Byte sum = 0;
+            foreach (Byte b in bytes)
+            {
+                sum ^= b;
+            }
+            return sum;
+        }
+
+        /// <summary>
         /// Answer a packet whose last byte is its checksum, and print what it held
         /// </summary>
         private static void Answer(Byte[] packet, string version, UInt16 productId)
         {
-            Byte sum = 0;
-            foreach (Byte b in packet)
-            {
-                sum ^= b;
-            }
-            if (packet.Length < 2 || sum != 0)
+            if (packet.Length < 2 || Xor(packet) != 0)
             {
                 Console.WriteLine("bad checksum");
                 return;
@@ -127,12 +135,7 @@ namespace EVRAFEN
             answer.Add(packet[0]);
             answer.AddRange(payload);
             answer.Add(0x00);
-            sum = 0;
-            foreach (Byte b in answer)
-            {
-                sum ^= b;
-            }
-            answer.Add(sum);
+            answer.Add(Xor(answer));
 
             List<Byte> frame = new List<Byte> { DC1, DC2 };
             foreach (Byte b in answer)
