@@ -35,7 +35,9 @@ namespace EVRAFEN
         /// <returns>true if the string is a valid IntelHex data line</returns>
         public bool ParseFromString(string line)
         {
-            if (string.IsNullOrEmpty(line) || line[0] != ':')
+            // a line holds ':', the byte count, address, record type and checksum, and two digits for each data byte
+            if (string.IsNullOrEmpty(line) || line[0] != ':' || line.Length < 11
+                || int.TryParse(line.Substring(1, 2), System.Globalization.NumberStyles.HexNumber, null, out int declaredCount) && line.Length < 11 + declaredCount * 2)
             {
                 byteCount = 0;
                 address = 0;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 namespace EVRAFEN
 {
@@ -24,6 +25,11 @@ namespace EVRAFEN
             if (args.Length > 2 && !File.Exists(args[2]))
             {
                 Console.WriteLine("File not found: " + args[2]);
+                return 1;
+            }
+            if (args.Length > 2 && File.ReadLines(args[2]).Any(text => text.StartsWith(":") && !new IntelHexLine().ParseFromString(text)))
+            {
+                Console.WriteLine("Line cut short in " + args[2]);
                 return 1;
             }
 

@@ -18,6 +18,8 @@ namespace EVRAFEN.Tests
 
             Assert.False(line.ParseFromString(""));
             Assert.False(line.ParseFromString("0401F000DEADBE11B1"));
+            Assert.False(line.ParseFromString(":0401F000DEAD"));
+            Assert.False(line.ParseFromString(":04"));
         }
     }
 }

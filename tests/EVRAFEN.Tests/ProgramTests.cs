@@ -22,6 +22,8 @@ namespace EVRAFEN.Tests
             using (link)
             {
                 Assert.Equal(0, Program.Main(new string[] { link.Port, "115200", file }));
+                File.WriteAllLines(file, new string[] { ":020000040800F2", ":080000000010002001010008BE", ":0600080011010008AB" });
+                Assert.Equal(1, Program.Main(new string[] { link.Port, "115200", file }));
             }
             File.Delete(file);
 
