@@ -143,7 +143,7 @@ namespace EVRAFEN
                                     packetCount = 0;
                                     break;
                                 }
-                                packet[packetCount++] = 0x11;
+                                packet[packetCount++] = DC1;
                                 break;
 
                             default:
@@ -256,8 +256,8 @@ namespace EVRAFEN
             int j = 0;
 
             // write out the headers
-            bytes[j++] = 0x11;
-            bytes[j++] = 0x12;
+            bytes[j++] = DC1;
+            bytes[j++] = DC2;
 
             // write out the packet
             for (int i = 0; i < packet.Length; i++)
@@ -266,13 +266,13 @@ namespace EVRAFEN
 
                 if (packet[i] == DC1)
                 {
-                    bytes[j++] = 0x14;
+                    bytes[j++] = DC4;
                 }
             }
 
             // write out the tail
-            bytes[j++] = 0x11;
-            bytes[j++] = 0x13;
+            bytes[j++] = DC1;
+            bytes[j++] = DC3;
 
             serialPort.Write(bytes, 0, bytes.Length);
         }
