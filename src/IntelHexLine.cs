@@ -65,7 +65,7 @@ namespace EVRAFEN
             ushort lowAddress;
             if (!ushort.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out lowAddress))
                 lowAddress = 0;
-            address = (ushort)((ushort)(highAddress << 8) | lowAddress);
+            address = (ushort)((highAddress << 8) | lowAddress);
 
             s = line.Substring(pos, 2);
             pos += 2;
