@@ -405,10 +405,8 @@ namespace EVRAFEN
             Send_Packet(newpacket);
             if (WaitForResponse(wfo, 1000))
 		    {
-                System.Text.ASCIIEncoding a = new System.Text.ASCIIEncoding();
-
                 if (wfo.data.Length > 3)
-                    version = a.GetString(wfo.data, 1, wfo.data.Length-3);
+                    version = Encoding.ASCII.GetString(wfo.data, 1, wfo.data.Length-3);
                 return true;
 		    }
             return false;
